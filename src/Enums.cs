@@ -54,6 +54,7 @@ public enum MultiT
     Rit,
     Pitch,
     Mem,
+    Off,
 }
 
 public enum OvKind

@@ -314,7 +314,7 @@ namespace IC7300Sdr
                 dc.DrawText(f, new Point(x2, y2));
                 x2 += f.Width + 9;
             }
-            if (DateTime.Now < R.MultiUntil || R.Multi != MultiState.Off)
+            if (DateTime.Now < R.MultiUntil || R.Multi != MultiT.Off)
                 T(dc, "MULTI: " + R.MultiText(), 337, 101, 12, Cyan, 1);
         }
 
