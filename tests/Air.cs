@@ -13,6 +13,8 @@ static class Air
     public static string Settings => Path.Combine(Home, ".config", "IC7300Sdr", "settings.json");
     static string Recordings => Path.Combine(Home, "Documents", "IC7300Sdr");
 
+    static readonly List<Radio> running = new();
+
     [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
     [DllImport("libc")] static extern int unsetenv(string name);
 
@@ -34,8 +36,16 @@ static class Air
         if (signals.Length > 0) { File.WriteAllLines(SignalsFile, signals); setenv("RTLSDR_SIGNALS", SignalsFile, 1); }
         else unsetenv("RTLSDR_SIGNALS");
         var r = new Radio();
+        running.Add(r);
         if (signals.Length > 0) Until(r, () => r.Rx.Connected && r.Rx.Scope != null, 5);
         return r;
+    }
+
+    /// <summary>Shuts down every radio started since the last call, as the window's closing does.</summary>
+    public static void Stop()
+    {
+        foreach (var r in running) r.Shutdown();
+        running.Clear();
     }
 
     /// <summary>Ticks the radio every 33 ms, as RadioPanel's timer does.</summary>

@@ -7,7 +7,7 @@ public sealed class ControlTests : IDisposable
 {
     readonly Radio r = Air.Start();
 
-    public void Dispose() => r.Shutdown();
+    public void Dispose() => Air.Stop();
 
     static BandDef Band(string name) => Plan.Bands.Single(b => b.Name == name);
 

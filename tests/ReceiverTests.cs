@@ -3,8 +3,10 @@ using Xunit;
 
 /// <summary>The receiver's jobs, heard through the dongle stand-in as the panel drives Radio.</summary>
 [Collection("radio")]
-public class ReceiverTests
+public sealed class ReceiverTests : IDisposable
 {
+    public void Dispose() => Air.Stop();
+
     [Theory]
     [InlineData(RxMode.USB, 7073000, "7074000 -30 CW 0", 1000)]
     [InlineData(RxMode.LSB, 7073000, "7072000 -30 CW 0", 1000)]
@@ -22,7 +24,6 @@ public class ReceiverTests
         r.Cur.Mode = mode;
         var wav = Air.Record(r);
         Assert.Equal(dial < 24_000_000, r.Rx.DirectActive);
-        r.Shutdown();
         Assert.True(Air.Rms(wav) > 0.01);
         Assert.InRange(Air.Tone(wav), tone - 10, tone + 10);
     }
@@ -43,7 +44,6 @@ public class ReceiverTests
         r.Cur.Mode = RxMode.USB;
         bool said = false;
         for (int i = 0; i < 3 && !said; i++) { Air.Run(r, 0.3); r.AutoTune(); said = r.Toast == "NO SIGNAL"; }
-        r.Shutdown();
         Assert.True(said);
     }
 
@@ -61,7 +61,6 @@ public class ReceiverTests
         Assert.True(Air.Rms(Air.Record(r)) > 0.01);
         r.Rotate(Knob.RfSql, 25);   // squelch at the top, above the -45 dBFS carrier
         var wav = Air.Record(r);
-        r.Shutdown();
         Assert.False(r.Rx.SqlOpen);
         Assert.True(Air.Rms(wav) < 1e-3, Air.Rms(wav).ToString());
     }
@@ -82,7 +81,6 @@ public class ReceiverTests
         Assert.Equal(held, r.Cur.Hz);
         Assert.InRange(held, 7077000, 7079900);
         r.Press(Btn.Exit);
-        r.Shutdown();
         Assert.False(r.Scanning);
         Assert.Equal("SCAN STOP", r.Toast);
     }
@@ -97,7 +95,6 @@ public class ReceiverTests
         Assert.True(r.Rx.Overload);
         r.Press(Btn.Vox);   // AUTO GAIN ON
         bool cleared = Air.Until(r, () => !r.Rx.Overload, 3);
-        r.Shutdown();
         Assert.True(cleared);
     }
 
@@ -109,9 +106,7 @@ public class ReceiverTests
         Assert.True(Air.Until(r, () => r.Rx.Status == "OFF" && !r.Rx.Connected, 2));
         r.Press(Btn.Power);
         Assert.True(Air.Until(r, () => r.Rx.Status == "OK" && r.Rx.Connected, 3));
-        r.Shutdown();
         var none = Air.Start();
         Assert.True(Air.Until(none, () => none.Rx.Status == "NO SDR", 2));
-        none.Shutdown();
     }
 }
