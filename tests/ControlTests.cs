@@ -162,24 +162,14 @@ public sealed class ControlTests : IDisposable
         Assert.Equal(250, r.Width(RxMode.CW, 3));
         Assert.Equal(15000, r.Width(RxMode.FM, 1));
 
-        r.Cur.Mode = RxMode.USB;
-        r.AdjustWidth(1);
-        Assert.Equal(2450, r.Width(RxMode.USB, 2));
-        r.AdjustWidth(100);
-        Assert.Equal(4000, r.Width(RxMode.USB, 2));
-        r.AdjustWidth(-1000);
-        Assert.Equal(50, r.Width(RxMode.USB, 2));
-        r.Cur.Mode = RxMode.AM;
-        r.AdjustWidth(1);
-        Assert.Equal(6500, r.Width(RxMode.AM, 2));
-        r.AdjustWidth(100);
-        Assert.Equal(20000, r.Width(RxMode.AM, 2));
-        r.Cur.Mode = RxMode.FM;
-        r.AdjustWidth(1);
-        Assert.Equal(11000, r.Width(RxMode.FM, 2));
-        r.Cur.Mode = RxMode.WFM;
-        r.AdjustWidth(1);
-        Assert.Equal(180000, r.Width(RxMode.WFM, 2));
+        int Adjusted(RxMode m, int d) { r.Cur.Mode = m; r.AdjustWidth(d); return r.Width(m, 2); }
+        Assert.Equal(2450, Adjusted(RxMode.USB, 1));
+        Assert.Equal(4000, Adjusted(RxMode.USB, 100));
+        Assert.Equal(50, Adjusted(RxMode.USB, -1000));
+        Assert.Equal(6500, Adjusted(RxMode.AM, 1));
+        Assert.Equal(20000, Adjusted(RxMode.AM, 100));
+        Assert.Equal(11000, Adjusted(RxMode.FM, 1));
+        Assert.Equal(180000, Adjusted(RxMode.WFM, 1));
 
         (float, float) Pb(RxMode m, int fil) { r.Cur.Mode = m; r.Cur.Fil = fil; r.Passband(out var lo, out var hi); return (lo, hi); }
         r.S.Widths = new Settings().Widths;
