@@ -42,6 +42,7 @@ public sealed class ReceiverTests : IDisposable
         r.S.SpanIdx = Radio.SpanHz.Length - 1;
         r.SetFreq(7120000);
         r.Cur.Mode = RxMode.USB;
+        Assert.True(Air.Until(r, () => r.Rx.Scope!.Fs == Receiver.TapFs[0] && r.Rx.Scope.Center == 7120000, 3));
         bool said = false;
         for (int i = 0; i < 3 && !said; i++) { Air.Run(r, 0.3); r.AutoTune(); said = r.Toast == "NO SIGNAL"; }
         Assert.True(said);
