@@ -13,6 +13,7 @@ public sealed class ReceiverTests : IDisposable
     [InlineData(RxMode.CW, 7030000, "7030600 -30 CW 0", 600)]
     [InlineData(RxMode.CWR, 7030000, "7029400 -30 CW 0", 600)]
     [InlineData(RxMode.RTTY, 7040000, "7037790 -30 CW 0", 2210)]
+    // 100 Hz off, as a real crystal puts it: the DC tracker takes out a carrier on the exact centre.
     [InlineData(RxMode.AM, 9750000, "9750100 -30 AM 800", 800)]
     [InlineData(RxMode.FM, 145500000, "145500000 -50 FM 700", 700)]
     [InlineData(RxMode.WFM, 100000000, "100000000 -50 WFM 500", 500)]
