@@ -8,7 +8,7 @@ using NAudio.Wave;
 /// </summary>
 static class Air
 {
-    public static readonly string Home = Path.Combine(Path.GetTempPath(), "radio-tests-" + Environment.ProcessId);
+    static readonly string Home = Path.Combine(Path.GetTempPath(), "radio-tests-" + Environment.ProcessId);
     static readonly string SignalsFile = Path.Combine(Home, "signals.txt");
     public static string Settings => Path.Combine(Home, ".config", "IC7300Sdr", "settings.json");
     static string Recordings => Path.Combine(Home, "Documents", "IC7300Sdr");
@@ -49,11 +49,7 @@ static class Air
     }
 
     /// <summary>Ticks the radio every 33 ms, as RadioPanel's timer does.</summary>
-    public static void Run(Radio r, double seconds)
-    {
-        var end = DateTime.Now.AddSeconds(seconds);
-        while (DateTime.Now < end) { r.Tick(); Thread.Sleep(33); }
-    }
+    public static void Run(Radio r, double seconds) => Until(r, () => false, seconds);
 
     public static bool Until(Radio r, Func<bool> done, double seconds)
     {

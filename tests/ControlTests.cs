@@ -297,6 +297,16 @@ public sealed class ControlTests : IDisposable
     public void SetAndScopeMenus()
     {
         r.Press(Btn.Menu);
+        // Each item's Change moves its setting, and Get shows the new value.
+        static void ChangeEach(IEnumerable<MenuItem> items)
+        {
+            foreach (var item in items)
+            {
+                string shown = item.Get();
+                item.Change(1);
+                Assert.NotEqual(shown, item.Get());
+            }
+        }
         Assert.Equal((OvKind.Menu, 0), (r.Ov, r.MenuSel));
         Assert.Same(r.MenuList, r.CurMenu());
         r.SetMulti(MultiT.Step);
@@ -305,24 +315,14 @@ public sealed class ControlTests : IDisposable
         r.MultiRotate(100);
         Assert.Equal(r.MenuList.Count - 1, r.MenuSel);
         // AUDIO OUTPUT asks Windows for its sound devices: left out here.
-        foreach (var item in r.MenuList.Where(i => i.Name != "AUDIO OUTPUT"))
-        {
-            string shown = item.Get();
-            item.Change(1);
-            Assert.NotEqual(shown, item.Get());
-        }
+        ChangeEach(r.MenuList.Where(i => i.Name != "AUDIO OUTPUT"));
         Assert.Equal((1, 1, 1, 610, -54f), (r.S.SdrType, r.S.DirectMode, r.S.Ppm, r.S.CwPitch, r.S.S9Ref));
         r.Press(Btn.Menu);
         Assert.Equal(OvKind.None, r.Ov);
 
         r.Press(Btn.MScope);
         Assert.Same(r.ScopeList, r.CurMenu());
-        foreach (var item in r.ScopeList)
-        {
-            string shown = item.Get();
-            item.Change(1);
-            Assert.NotEqual(shown, item.Get());
-        }
+        ChangeEach(r.ScopeList);
         Assert.Equal((5, true, r.Cur.Hz, false, 1, true), (r.S.SpanIdx, r.S.ScopeFix, r.S.FixCenter, r.S.AutoRef, r.S.Palette, r.S.Expd));
         r.Press(Btn.Exit);
         Assert.Equal(OvKind.None, r.Ov);
