@@ -213,8 +213,8 @@ internal sealed class Receiver : IDisposable
                 if (!d.Open(Math.Min(DevIndex, n - 1), Fs, out var err)) { Status = err; d.Dispose(); Thread.Sleep(1500); continue; }
                 dev = d; DevName = d.Name; Connected = true; Status = "OK";
                 ForceRetune();
-                // valori "sporchi" per forzare il push delle impostazioni statiche (gain/ppm)
-                hwGain = int.MinValue; hwPpm = int.MinValue;
+                // valori "sporchi" per forzare il push delle impostazioni statiche (gain/ppm), bias-T spento come sul dongle appena aperto
+                hwGain = int.MinValue; hwPpm = int.MinValue; hwBias = false;
             }
             EnsureAudio();
             HandleRec();
