@@ -36,12 +36,12 @@ namespace IC7300Sdr
         { var gb = new LinearGradientBrush(Color.FromArgb(230, 90, 150, 255), Color.FromArgb(40, 10, 40, 140), 90); gb.Freeze(); return gb; }
 
         readonly Typeface TF = new("Arial"), TFB = new(new FontFamily("Arial"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
-        readonly Dictionary<(string, double, bool, Brush), FormattedText> cache = new();
+        readonly Dictionary<(string, double, bool, Brush, double), FormattedText> cache = new();
         FormattedText Ft(string s, double size, Brush b, bool bold)
         {
-            var k = (s, size, bold, b);
-            // The cache key includes size, weight and brush. The whole cache is dropped past 900
-            // entries to bound its size.
+            var k = (s, size, bold, b, Ppd);
+            // The cache key includes size, weight, brush and pixels per dip. The whole cache is
+            // dropped past 900 entries to bound its size.
             if (!cache.TryGetValue(k, out var f)) { if (cache.Count > 900) cache.Clear(); f = new FormattedText(s, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, bold ? TFB : TF, size, b, Ppd); cache[k] = f; }
             return f;
         }
