@@ -249,7 +249,7 @@ internal sealed class Receiver : IDisposable
     // ---- audio / registrazione ----
     void EnsureAudio()
     {
-        // The output is rebuilt only when the selected device changes.
+        // The output is rebuilt when the selected device changes or has failed to open.
         if (wo != null && woDev == AudioDevice) return;
         try { wo?.Stop(); wo?.Dispose(); } catch { }
         bwp = new BufferedWaveProvider(WaveFormat.CreateIeeeFloatWaveFormat(AudioFs, 1))
@@ -260,8 +260,7 @@ internal sealed class Receiver : IDisposable
         wo = new WaveOutEvent { DeviceNumber = AudioDevice, DesiredLatency = 150, NumberOfBuffers = 3 };
         // Finish holds playback until 250 ms is buffered.
         playing = false;
-        try { wo.Init(bwp); } catch { }
-        woDev = AudioDevice;
+        try { wo.Init(bwp); woDev = AudioDevice; } catch { }
     }
 
     void HandleRec()
