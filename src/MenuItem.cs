@@ -1,6 +1,4 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace IC7300Sdr;
 

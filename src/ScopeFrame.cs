@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace IC7300Sdr;
 
 /// <summary>Published by the audio thread; rendered by the UI thread.</summary>
