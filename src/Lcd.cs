@@ -89,20 +89,20 @@ namespace IC7300Sdr
             if (R.Locked) return;
             // Maps x across the 635 px scope starting at 21 onto ScopeCenter ± half. Example: x =
             // 338.5 gives the centre. Steps below 100 Hz snap to 10 Hz.
-            double hz = R.ScopeCenter + ((x - 21) / 635 - 0.5) * 2 * half;
+            double hz = R.ScopeCenter + ((x - 21) / SW - 0.5) * 2 * half;
             long step = R.Cur.Step < 100 ? 10 : R.Cur.Step;
             R.SetFreq((long)(Math.Round(hz / step) * step), true);
         }
 
         // --- spectrum ---
         readonly WriteableBitmap wf = new(SW, SH, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null);
-        readonly WriteableBitmap awf = new(346, 40, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null);
-        readonly int[] wfPix = new int[SW * SH], awfPix = new int[346 * 40];
+        readonly WriteableBitmap awf = new(AW, AH, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null);
+        readonly int[] wfPix = new int[SW * SH], awfPix = new int[AW * AH];
         readonly uint[][] pal = new uint[3][];
 
         // --- audio scope ---
         readonly Fft afft = new(2048);
-        readonly float[] ar = new float[2048], ai = new float[2048], aspec = new float[346];
+        readonly float[] ar = new float[2048], ai = new float[2048], aspec = new float[AW];
         readonly float[] wmin = new float[258], wmax = new float[258];
         DateTime lastAwf = DateTime.MinValue;
         public Lcd(Radio r)
@@ -129,7 +129,7 @@ namespace IC7300Sdr
             }
             return o;
         }
-        readonly float[] row = new float[635];
+        readonly float[] row = new float[SW];
         float floorSm = -100;
         DateTime lastWf = DateTime.MinValue;
         void UpdateScope()
@@ -139,8 +139,8 @@ namespace IC7300Sdr
             double n = sh.Db.Length;
             for (int x = 0; x < SW; x++)
             {
-                double fa = lo + (hi - lo) * x / 635;
-                double fb = lo + (hi - lo) * (x + 1) / 635;
+                double fa = lo + (hi - lo) * x / SW;
+                double fb = lo + (hi - lo) * (x + 1) / SW;
                 // Maps a frequency to a fractional bin, taking bin n/2 as sh.Center. A pixel
                 // narrower than one bin interpolates between neighbours. A wider pixel takes the
                 // maximum over its bins so narrow peaks are not lost. Pixels wholly outside the
@@ -186,7 +186,7 @@ namespace IC7300Sdr
 
         void Scope(DrawingContext dc, double y0, double hs, double y1, double hw, double ylab)
         {
-            const double x0 = 21, w = 635;
+            const double x0 = 21, w = SW;
             double hz0 = R.ScopeCenter - half, span = 2 * half;
             double hz1 = hz0 + span, wh = hs + hw;
             dc.DrawRectangle(SpecBg, null, new Rect(x0, y0, w, wh));
@@ -228,7 +228,7 @@ namespace IC7300Sdr
             dc.PushClip(new RectangleGeometry(new Rect(x0, y1, w, hw)));
             // The waterfall is always drawn 120 px tall and clipped to hw, so the compact layout
             // shows only the newest rows.
-            dc.DrawImage(wf, new Rect(x0, y1, w, 120));
+            dc.DrawImage(wf, new Rect(x0, y1, w, SH));
             dc.Pop();
             dc.DrawLine(DimPen, new Point(x0, y1), new Point(x0 + w, y1));
             // filter passband
@@ -391,7 +391,7 @@ namespace IC7300Sdr
             afft.Forward(ar, ai);
             // With ATT on, the reference rises by 20 dB, so the spectrum drops on screen.
             double refDb = -100 - (R.S.AudioLevel + 30) - (R.AttAudio ? -20 : 0);
-            for (int x = 0; x < 346; x++)
+            for (int x = 0; x < AW; x++)
             {
                 // The 346 columns cover FFT bins 0..170. At the 48 samples per ms assumed below,
                 // bin 170 is about 3.98 kHz, which matches the 0–4 kHz axis. k + 1 never exceeds
@@ -407,10 +407,10 @@ namespace IC7300Sdr
             if ((DateTime.Now - lastAwf).TotalMilliseconds > 60)
             {
                 lastAwf = DateTime.Now;
-                Array.Copy(awfPix, 0, awfPix, 346, 346 * 40 - 346);
+                Array.Copy(awfPix, 0, awfPix, AW, AW * AH - AW);
                 var p = pal[R.S.Palette];
-                for (int x = 0; x < 346; x++) awfPix[x] = (int)p[(int)(aspec[x] * 255)];
-                awf.WritePixels(new Int32Rect(0, 0, 346, 40), awfPix, 346 * 4, 0);
+                for (int x = 0; x < AW; x++) awfPix[x] = (int)p[(int)(aspec[x] * 255)];
+                awf.WritePixels(new Int32Rect(0, 0, AW, AH), awfPix, AW * 4, 0);
             }
             // waveform min/max over history
             int pass = Math.Max(1, (int)(48 * Radio.TimeMs[R.S.AudioTimeIdx] * 4 / 258));
@@ -430,17 +430,17 @@ namespace IC7300Sdr
             T(dc, "AUDIO SCOPE", 337, 208, 17, Light2, 1);
             T(dc, R.AttAudio ? "ATT ON" : "ATT OFF", 27, 211, 12, R.AttAudio ? White : Dim);
             T(dc, "HOLD", 150, 211, 12, R.HoldAudio ? White : Dim);
-            var fb = new Rect(27, 230, 346, 86); var wv = new Rect(390, 230, 258, 86);
+            var fb = new Rect(27, 230, AW, 86); var wv = new Rect(390, 230, 258, 86);
             dc.DrawRectangle(SpecBg, BorderPen, fb); dc.DrawRectangle(SpecBg, BorderPen, wv);
             double g = 46, yamp = 40;
             if (!R.HoldAudio) CaptureAudio();
             // filled spectrum + waterfall
             var fg = new StreamGeometry();
             // Only 344 of the 346 columns are traced, so the fill stays inside the framed box.
-            using (var c = fg.Open()) { c.BeginFigure(new Point(fb.X + 1, fb.Y + g), true, true); for (int x = 0; x < 344; x++) c.LineTo(new Point(fb.X + 1 + x, fb.Y + g - aspec[x] * (g - 3)), true, false); c.LineTo(new Point(fb.X + 346 - 2, fb.Y + g), true, false); }
+            using (var c = fg.Open()) { c.BeginFigure(new Point(fb.X + 1, fb.Y + g), true, true); for (int x = 0; x < 344; x++) c.LineTo(new Point(fb.X + 1 + x, fb.Y + g - aspec[x] * (g - 3)), true, false); c.LineTo(new Point(fb.X + AW - 2, fb.Y + g), true, false); }
             fg.Freeze(); dc.DrawGeometry(Br(70, 150, 255, 200), null, fg);
             dc.PushClip(new RectangleGeometry(new Rect(fb.X + 1, fb.Y + g, 344, 39)));
-            dc.DrawImage(awf, new Rect(fb.X + 1, fb.Y + g, 346, 40));
+            dc.DrawImage(awf, new Rect(fb.X + 1, fb.Y + g, AW, AH));
             dc.Pop();
             // waveform
             double amp = 3 * Math.Pow(10, (s.AudioLevel + 30) / 20.0) / (R.AttAudio ? 10 : 1);
@@ -454,7 +454,7 @@ namespace IC7300Sdr
             }
             // axis
             string[] ax = { "0", "1.0", "2.0", "3.0", "4.0kHz" };
-            for (int i = 0; i < 5; i++) T(dc, ax[i], fb.X + i * 346 / 4.0, 317, 11, White, i == 0 ? 0 : i == 4 ? 2 : 1);
+            for (int i = 0; i < 5; i++) T(dc, ax[i], fb.X + i * AW / 4.0, 317, 11, White, i == 0 ? 0 : i == 4 ? 2 : 1);
             T(dc, "LEVEL:" + s.AudioLevel + "dB", 440, 317, 11, White, 1);
             T(dc, Radio.TimeMs[s.AudioTimeIdx] + "ms/Div", 590, 317, 11, White, 1);
         }
