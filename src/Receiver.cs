@@ -122,7 +122,7 @@ internal sealed class Receiver : IDisposable
         // Three identical 14 kHz sections at 240 kHz steepen the WFM lowpass before the 5:1
         // decimation.
         for (int i = 0; i < 3; i++) wfLp[i].Lowpass(240000, 14000, 0.7);
-        fmLp.Lowpass(48000, 3500, 0.7);
+        fmLp.Lowpass(AudioFs, 3500, 0.7);
         for (int i = 0; i < specPow.Length; i++) specPow[i] = 1e-12f;
     }
 
@@ -378,7 +378,7 @@ internal sealed class Receiver : IDisposable
 
     void AudioChain(int n)
     {
-        ncoA.SetFreq((double)(AudioHz - HwCenter), Fs);
+        ncoA.SetFreq(AudioHz - HwCenter, Fs);
         ncoA.Mix(xi, xq, n, mi, mq);
         // The chain stops at 240 kHz here so the noise blanker and WFM run at that rate. Tap5 then
         // finishes the path to 48 kHz.
@@ -445,7 +445,7 @@ internal sealed class Receiver : IDisposable
                 prevI = yr; prevQ = yi;
                 // Scales phase steps so 5 kHz deviation gives 1.0. Example: 2π·5000/48000 ≈ 0.654
                 // rad becomes 1.0.
-                y = (float)Math.Atan2(prQ, prI) * (48000 / (2 * (float)Math.PI * 5000));
+                y = (float)Math.Atan2(prQ, prI) * (AudioFs / (2 * (float)Math.PI * 5000));
                 y = fmLp.Process(y);                    // LP 3.5 kHz
                 fmDc += (y - fmDc) * 0.001f;
                 y -= fmDc;
@@ -477,8 +477,8 @@ internal sealed class Receiver : IDisposable
             o[i] = y;
         }
 
-        float snr = acc / Math.Max(1, cnt);   // potenza media per S-meter
-        Finish(cnt, snr);
+        float power = acc / Math.Max(1, cnt);   // potenza media per S-meter
+        Finish(cnt, power);
     }
 
     /// <summary>WFM a 240 kHz: discriminatore phase-diff (±75 kHz) → de-enfasi 50µs → LP 14 kHz → 48k.</summary>
@@ -496,8 +496,8 @@ internal sealed class Receiver : IDisposable
             float ii = ti[i], qq = tq[i];
             acc += ii * ii + qq * qq;
             // phase-diff: arg(y[n] * conj(y[n-1])) ≈ Δφ
-            float dr = ii * prevI + qq * prevQ;        // partA
-            float di = qq * prevI - ii * prevQ;        // partB
+            float dr = ii * prevI + qq * prevQ;
+            float di = qq * prevI - ii * prevQ;
             prevI = ii; prevQ = qq;
             // 240000/(2π·75000) ≈ 0.5093, so ±75 kHz deviation maps to ±1.
             float m2 = (float)Math.Atan2(di, dr) * 0.5092958f; // normalizzato a ±75 kHz
@@ -555,7 +555,7 @@ internal sealed class Receiver : IDisposable
         if (!FixMode && AudioHz == ScopeCenterHz) { cs = chA; if (sp == 4) chA.Tap4(); else if (sp == 5 && Mode == RxMode.WFM) chA.Tap5(); }
         else
         {
-            ncoS.SetFreq((double)(ScopeCenterHz - HwCenter), Fs);
+            ncoS.SetFreq(ScopeCenterHz - HwCenter, Fs);
             ncoS.Mix(xi, xq, n, mi, mq);
             // Stages past 3 (240 kHz) are reached only through Tap4/Tap5.
             cs = chS; cs.Run(mi, mq, n, Math.Min(sp, 3));
