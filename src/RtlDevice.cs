@@ -53,12 +53,12 @@ internal sealed class RtlDevice : IDisposable
         err = "";
         try
         {
-            var sb = new System.Text.StringBuilder(256);
-            var sb2 = new System.Text.StringBuilder(256);
-            var sb3 = new System.Text.StringBuilder(256);
-            RtlNative.rtlsdr_get_device_usb_strings((uint)index, sb, sb2, sb3);
-            Name = (sb + " " + sb2).Trim();
-            IsV4 = (sb + " " + sb2).ToUpperInvariant().Contains("V4");
+            var manufact = new System.Text.StringBuilder(256);
+            var product = new System.Text.StringBuilder(256);
+            var serial = new System.Text.StringBuilder(256);
+            RtlNative.rtlsdr_get_device_usb_strings((uint)index, manufact, product, serial);
+            Name = (manufact + " " + product).Trim();
+            IsV4 = (manufact + " " + product).ToUpperInvariant().Contains("V4");
             if (RtlNative.rtlsdr_open(out h, (uint)index) != 0 || h == IntPtr.Zero)
             { err = "SDR occupata? (Zadig/driver WinUSB)"; return false; }
             // A null array returns only the count. The second call fills the array.
