@@ -186,7 +186,7 @@ internal sealed class CFir
         if (count < 129) count = 129; if (count > 511) count = 511;
         double fc = 0.5 * (f1 + f2);
         var hre = new float[count]; var him = new float[count];
-        int mid = (count - 1) / 2; double sum = 0;
+        int mid = (count - 1) / 2;
         double fl = bw / fs;                                // low-pass cutoff as fraction of fs
         for (int i = 0; i < count; i++)
         {

@@ -203,9 +203,7 @@ public sealed class RadioPanel : FrameworkElement
         // Subtracting 90 puts 0° at the top, the same convention DrawDial uses.
         double a = (deg - 90) * Math.PI / 180;
         double y0 = rad - 16, y1 = rad - 3;
-        Color col = style switch {
-            _ => Color.FromRgb(255, 150, 20),
-        };
+        Color col = Color.FromRgb(255, 150, 20);
         dc.DrawLine(new Pen(new SolidColorBrush(col), 3.5) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round },
             new Point(c.X + Math.Cos(a)*y0, c.Y + Math.Sin(a)*y0),
             new Point(c.X + Math.Cos(a)*y1, c.Y + Math.Sin(a)*y1));
@@ -353,7 +351,7 @@ public sealed class RadioPanel : FrameworkElement
         bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
         if (InLcd(p)) { lcd!.Wheel(new Point(p.X - LX, p.Y - LY), dir); return; }
         // Off any knob, the wheel tunes the main dial.
-        var k = KnobAt(p, out var c, out _) ?? Knob.Dial;
+        var k = KnobAt(p, out _, out _) ?? Knob.Dial;
         // 10° per step, matching the drag rate in Apply.
         if (k == Knob.Multi) { R.Rotate(Knob.Multi, dir); multiAng += dir * 10; }
         else if (k == Knob.Dial) R.Rotate(Knob.Dial, dir * (ctrl ? 10 : 1));
