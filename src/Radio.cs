@@ -141,12 +141,12 @@ namespace IC7300Sdr
         public float SFrac()
         {
             float db = Rx.SMeterDb;
-            // Despite its name, s9 is the S0 floor, 54 dB (9 units of 6 dB) below S9Ref. S9 sits
+            // s0 is the S0 floor, 54 dB (9 units of 6 dB) below S9Ref. S9 sits
             // at 0.52 of the scale, and up to +60 dB fills the rest. For example, with S9Ref = -70
             // and db = -97, the result is 0.52 * 27/54 = 0.26.
-            float s9 = S.S9Ref - 54f;
+            float s0 = S.S9Ref - 54f;
             return db <= S.S9Ref
-                ? 0.52f * Math.Max(0f, (db - s9) / 54f)
+                ? 0.52f * Math.Max(0f, (db - s0) / 54f)
                 : 0.52f + 0.48f * Math.Min(1f, (db - S.S9Ref) / 60f);
         }
 
